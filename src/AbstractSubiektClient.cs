@@ -92,7 +92,7 @@ namespace SyroRex
 
                 // FileInfo is set only after the writer is disposed, so it never points at a
                 // half-written file; on failure it keeps the previous value.
-                this.FileInfo = new System.IO.FileInfo("generated\\" + fileName);
+                this.FileInfo = new System.IO.FileInfo(System.IO.Path.Combine("generated", fileName));
                 Program.log.Info("Path:" + this.FileInfo.FullName);
                 return true;
             }

@@ -125,7 +125,7 @@ namespace SyroRex
                 Program.log.Info("Usunieto wersje robocza xml");
 
             }
-            return new FileInfo("generated\\" + gzipFIleName);
+            return new FileInfo(Path.Combine("generated", gzipFIleName));
         }
         /// <summary>
         /// Treats ActionNotTakenFileUnavailable as success, since servers commonly send that code

@@ -398,7 +398,9 @@ namespace SyroRex
 
                                 trayApplication.CreateSyroRexClient();
                                 log.Info("Oczekiwanie na zdarzenie - system aktywny.");
-                                trayApplication.setTimer();
+                                timer.Elapsed += (s, e) => trayApplication.onTimedEvent();
+                                timer.AutoReset = false;
+                                timer.Start();
                                 log.Info("Oczekuje na zdarzenie onTimedEvent");
                                 // Application.Run blocks here; work happens on timer events until
                                 // the message loop ends.

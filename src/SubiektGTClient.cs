@@ -526,7 +526,7 @@ namespace SyroRex
                     argDok.KontrahentId = (object)num1;
                 }
                 Program.log.Info($"Liczba pozycji w zamówieniu: {zamowienieSyroRex.LinesArray.Count}");
-                using (List<Linia>.Enumerator enumerator = zamowienieSyroRex.LinesArray.GetEnumerator())
+                using (List<Linia>.Enumerator enumerator = zamowienieSyroRex.LinesArray.Cast<Linia>().ToList().GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {

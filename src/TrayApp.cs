@@ -1,7 +1,5 @@
 using CommandLine;
 using log4net;
-using SyroRex.Integrations.SubiektNexo;
-using SyroRex.Mapper;
 using SyroRex.Properties;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -13,7 +11,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
-using SyroRex.Integrations.Shared;
 using System.Data.SQLite;
 using System.Data;
 using System.Timers;
@@ -104,7 +101,7 @@ namespace SyroRex
                 try
                 {
                     Program.log.Info("Generowanie PDF FA PA");
-                    int ile = subiektClient.clientGenerujPDF_FA_PA(100);
+                    subiektClient.clientGenerujPDF_FA_PA(100);
                     Program.log.Info("Zakonczenie Generowanie PDF FA PA");
                 }
                 catch (CustomException e)
@@ -127,7 +124,7 @@ namespace SyroRex
                 try
                 {
                     Program.log.Info("Generowanie PDF WZ");
-                    int ile = subiektClient.clientGenerujPDF_WZ(10);
+                    subiektClient.clientGenerujPDF_WZ(10);
                     Program.log.Info("Zakonczenie Generowanie PDF WZ");
                 }
                 catch (CustomException e)
