@@ -358,8 +358,8 @@ namespace SyroRex
                                 log.Info("Rejestrowanie zapytania z pliku "+item);
                                 // The path gets a double backslash because workingDirSQL already
                                 // ends with one; Windows still accepts it.
-                                var query = File.ReadAllText(workingDirSQL+"\\"+item);
-                                  sql_queries.Add(key:item.ToString(),value:query);
+                                var query = File.ReadAllText(workingDirSQL+"\\"+item.Name);
+                                  sql_queries.Add(key:item.Name,value:query);
                             
 
                             }
