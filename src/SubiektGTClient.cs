@@ -897,7 +897,7 @@ namespace SyroRex
                             {
                                 writer.WriteStartElement("a");
                                 writer.WriteElementString("name", Convert.ToString(rsAtribText.Fields[0].Value));
-                                writer.WriteElementString("id", Convert.ToString(rsAtribText.Fields[2].Value));
+                                writer.WriteElementString("id", Convert.ToString(rsAtribText.Fields[3].Value));
                                 writer.WriteElementString("value", Convert.ToString(rsAtribText.Fields[1].Value));
                                 writer.WriteEndElement();
                                 rsAtribText.MoveNext();

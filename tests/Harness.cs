@@ -111,6 +111,21 @@ namespace Tests
             return tray;
         }
 
+        /// <summary>
+        /// Then caches the REST API's WZ documents, links the numbering and generates the PDFs.
+        /// </summary>
+        public static TrayApp WithPdfsGenerated()
+        {
+            var tray = WithOrdersInvoiced();
+            Program.dataBaseSqlLite.SaveOrUpdateDocumentsInDatabase(Program.ImportDocumentsFromSyroRex("WZ"));
+            tray.createSubiektClient();
+            tray.SubiektClient.synchronizujNumeracje();
+            tray.SubiektClient.clientGenerujPDF_FA_PA(100);
+            tray.SubiektClient.clientGenerujPDF_WZ(10);
+            tray.destroySubiektClient();
+            return tray;
+        }
+
         public static int ZkOf(int orderId) => int.Parse(Cache("select subiektID from Zamowienia where syrorexID = " + orderId));
 
         public static int DokId(string numer) => Convert.ToInt32(Subiekt($"SELECT dok_Id FROM dok__Dokument WHERE dok_NrPelny = '{numer}'").Single()[0]);

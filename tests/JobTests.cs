@@ -137,13 +137,7 @@ namespace Tests
         [Fact]
         public void PdfGeneration_WritesTheNamedPdfs_ForOrdersAndCachedWmsWz()
         {
-            var tray = Harness.WithOrdersInvoiced();
-            Program.dataBaseSqlLite.SaveOrUpdateDocumentsInDatabase(Program.ImportDocumentsFromSyroRex("WZ"));
-            tray.createSubiektClient();
-            tray.SubiektClient.synchronizujNumeracje();
-            tray.SubiektClient.clientGenerujPDF_FA_PA(100);
-            tray.SubiektClient.clientGenerujPDF_WZ(10);
-            tray.destroySubiektClient();
+            Harness.WithPdfsGenerated();
 
             int zk1 = Harness.ZkOf(1765620000), zk2 = Harness.ZkOf(1765623600);
             string media = Path.Combine(Harness.Dir, "media");
@@ -162,13 +156,7 @@ namespace Tests
         [Fact]
         public void PdfUpload_SendsEachPdfOnce_AndMarksItUploaded()
         {
-            var tray = Harness.WithOrdersInvoiced();
-            Program.dataBaseSqlLite.SaveOrUpdateDocumentsInDatabase(Program.ImportDocumentsFromSyroRex("WZ"));
-            tray.createSubiektClient();
-            tray.SubiektClient.synchronizujNumeracje();
-            tray.SubiektClient.clientGenerujPDF_FA_PA(100);
-            tray.SubiektClient.clientGenerujPDF_WZ(10);
-            tray.destroySubiektClient();
+            var tray = Harness.WithPdfsGenerated();
             int before = Harness.Received("uploads.jsonl").Length;
 
             tray.startUploadMediaDocuments();
@@ -209,7 +197,7 @@ namespace Tests
             Assert.Equal(new[] { "maginfo", "vat", "custom_sql", "products", "mag_detail" }, file.Elements().Select(e => e.Name.LocalName));
             Assert.Equal("FEL-001", (string)file.Element("custom_sql").Element("extra.sql").Element("result").Element("symboltowaru"));
             var felga = file.Element("products").Elements("prod").Single(p => (string)p.Element("symbol") == "FEL-001");
-            Assert.Equal(new[] { "Materiał=Aluminium", "Rozmiar=17 cali" }, felga.Element("attribs").Elements("a").Select(a => a.Element("name").Value + "=" + a.Element("value").Value).OrderBy(a => a));
+            Assert.Equal(new[] { "Materiał=Aluminium#3", "Rozmiar=17 cali#1" }, felga.Element("attribs").Elements("a").Select(a => a.Element("name").Value + "=" + a.Element("value").Value + "#" + a.Element("id").Value).OrderBy(a => a));
             var stan = file.Element("mag_detail").Elements("entry").First(e => (string)e.Element("sku") == "FEL-001" && (string)e.Element("magid") == "1");
             Assert.Equal("10", (string)stan.Element("quantity_avail"));
             Assert.Equal(new[] { "Detaliczna", "Hurtowa" }, stan.Element("cenniki").Elements().Select(c => (string)c.Element("name")));

@@ -33,11 +33,7 @@ namespace Tests
         [Fact]
         public void PdfUpload_AFailedUploadIsNotMarked_AndIsSentOnTheNextRun()
         {
-            var tray = Harness.WithOrdersInvoiced();
-            tray.createSubiektClient();
-            tray.SubiektClient.synchronizujNumeracje();
-            tray.SubiektClient.clientGenerujPDF_FA_PA(100);
-            tray.destroySubiektClient();
+            var tray = Harness.WithPdfsGenerated();
 
             tray.iniFile.apiKey = "zly-klucz";
             tray.startUploadMediaDocuments();
