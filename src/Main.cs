@@ -405,6 +405,7 @@ namespace SyroRex
                                 // Application.Run blocks here; work happens on timer events until
                                 // the message loop ends.
                                 Application.Run();
+                                trayApplication.Dispose();
                             }
                             else
                             {

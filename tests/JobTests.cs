@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using System.Xml.Linq;
 using SyroRex;
 using Xunit;
@@ -25,12 +24,17 @@ namespace Tests
             return dir;
         }
 
-        static Process Run(string dir)
+        static Process Run(string dir, System.Text.StringBuilder errors = null)
         {
-            var start = new ProcessStartInfo("mono", "SyroRex.exe -s") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("mono", "SyroRex.exe -s") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = errors != null };
             var process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
+            if (errors != null)
+            {
+                process.ErrorDataReceived += (s, e) => errors.AppendLine(e.Data);
+                process.BeginErrorReadLine();
+            }
             return process;
         }
 
@@ -217,32 +221,44 @@ namespace Tests
             Assert.Equal(new object[] { "OPO-001", 3m, "DST-PW-007" }, Harness.Subiekt("SELECT tw_Symbol, ob_IloscMag, ob_NumerSeryjny FROM dok_Pozycja JOIN tw__Towar ON tw_Id = ob_TowId WHERE ob_DokMagId = 2").Single());
         }
 
-        [Fact]
-        public void TrayMenu_ShowsTheIcon_AndZakonczEndsTheMessageLoop()
+        static string Xdotool(string args)
         {
-            // Mono's WinForms quits only the message loop of the first thread that used it, so the
-            // tray runs in a domain of its own, as in the program, where Main's thread is that one.
-            var domain = AppDomain.CreateDomain("tray", null, AppDomain.CurrentDomain.SetupInformation);
-            domain.DoCallBack(RunTray);
-            Assert.Equal("True|True|True", domain.GetData("result"));
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+                return xdotool.StandardOutput.ReadToEnd();
         }
 
-        static void RunTray()
+        // trayer's panel is as wide as the icons docked in it, plus 2 pixels.
+        static int PanelWidth() => int.Parse(System.Text.RegularExpressions.Regex.Match(Xdotool("search --name ^panel$ getwindowgeometry %1"), @"Geometry: (\d+)x").Groups[1].Value);
+
+        [Fact]
+        public void TrayMenu_ShowsTheIcon_AndZakonczEndsTheProgram()
         {
-            ToolStripItem exit = null;
-            bool visible = false;
-            var loop = new Thread(() =>
+            Harness.Start();
+            string dir = CopyProgram();
+            Directory.CreateDirectory(Path.Combine(dir, "logs"));
+            File.WriteAllText(Path.Combine(dir, Program.getProcessorID() + ".ini"), Harness.Ini(Harness.Http, Harness.Key, Harness.ApiKey));
+            var errors = new System.Text.StringBuilder();
+            using (var trayer = Process.Start("trayer", "--edge top --align left --widthtype request --height 32"))
+            using (var program = Run(dir, errors))
             {
-                var tray = new TrayApp();
-                visible = tray.notifyIcon.Visible && tray.notifyIcon.Icon != null;
-                exit = tray.notifyIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Zakończ");
-                Application.Idle += (s, e) => exit.PerformClick();
-                Application.Run();
-                tray.Dispose();
-            });
-            loop.SetApartmentState(ApartmentState.STA);
-            loop.Start();
-            AppDomain.CurrentDomain.SetData("result", loop.Join(20000) + "|" + visible + "|" + (exit?.Image != null));
+                try
+                {
+                    WaitFor(() => Log(dir).Contains("Oczekiwanie na zdarzenie - system aktywny.") && PanelWidth() > 2, 60);
+                    // A click on the icon opens the menu in the top left corner, where "Zakończ" is its only item.
+                    Xdotool("mousemove 13 16 click 1 sleep 1 mousemove 60 20 click 1");
+                    Assert.True(program.WaitForExit(5000));
+                    program.WaitForExit();
+                    WaitFor(() => PanelWidth() == 2, 5);
+                    // An icon left undisposed reaches the finalizer after the message loop, which throws.
+                    Assert.DoesNotContain("NotifyIcon.Dispose", errors.ToString());
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                        program.Kill();
+                    trayer.Kill();
+                }
+            }
         }
     }
 }
