@@ -103,8 +103,8 @@ namespace SyroRex
             Program.log.Info("Kompresowanie pliku...");
             using (FileStream originalFileStream = fi.OpenRead())
             {
-                // Hidden files and files already ending in .gz are not compressed, but the source
-                // file is still deleted below and the returned .gz path may not exist.
+                // Hidden files and files already ending in .gz are not compressed; they are kept
+                // and returned as they are.
                 if (((File.GetAttributes(fi.FullName) & FileAttributes.Hidden) != FileAttributes.Hidden) & fi.Extension != ".gz")
                 {
                     using (FileStream compressedFileStream = File.Create("generated\\" + gzipFIleName))
@@ -115,6 +115,8 @@ namespace SyroRex
                         }
                     }
                 }
+                else
+                    return fi;
             }
             Program.log.Info("Zakonczono kompresje");
             // The delete runs after the using block has released the read handle; deleting while

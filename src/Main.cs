@@ -429,6 +429,9 @@ namespace SyroRex
                 {
                     log.Error("Exception:", ex);
                 }
+                // Keeps the mutex alive to the end of Main, so the garbage collector can't
+                // release it early.
+                GC.KeepAlive(mutex);
 
 
             }
@@ -516,7 +519,7 @@ namespace SyroRex
             // With several processors the IDs are joined without a separator.
             foreach (ManagementObject mo in mc.GetInstances())
             {
-                id = id + mo.Properties["processorID"].Value.ToString();
+                id = id + Convert.ToString(mo.Properties["processorID"].Value);
 
             }
             return id;

@@ -30,6 +30,7 @@ namespace SyroRex
         public RemoteSyroRexConfigManager(IniFile iniFile, TrayApp trayApp)
         {
             this.iniFile = iniFile;
+            parsed = false;
             string destinationUrl = iniFile.getConfigURL();
             Console.WriteLine("Pobieranie konfiguracji z : " + iniFile.getConfigURL()) ;
             Console.WriteLine("Konto : " + iniFile.Account_id);

@@ -297,10 +297,8 @@ namespace SyroRex
                                         SuDokument argDok = sferaGT.SuDokumentyManager.Wczytaj(subiekt_dok_magazynowy_id);
                                         SuPozycja pozycja = argDok.Pozycje.Dodaj(towID);
                                         pozycja.IloscJm = lineMT_quantity;
-                                        // New positions always get the VAT id of the 23% rate, not
-                                        // the vat_rate from the MT line. That rate is used only
-                                        // when a new product is created.
-                                        pozycja.VatId = znajdzIDVat(23);
+                                        // New positions get the VAT id of the MT line's vat_rate.
+                                        pozycja.VatId = znajdzIDVat(Convert.ToInt32(lineMT["vat_rate"]));
                                         Program.log.Info($"Dodawanie brakujacej pozycji do dokumentu magazynowego: {subiekt_dok_magazynowy_id} , sku: {lineMT_SKU} , lineMT_quantity: {lineMT_quantity}");
                                         argDok.Zapisz();
                                         argDok.Zamknij();
@@ -443,6 +441,7 @@ namespace SyroRex
         public override bool createZamowienie(ZamowienieSyroRex zamowienieSyroRex)
         {
             bool flag;
+            SuDokument argDok = null;
             try
             {
                 Program.log.Info($"Rozpoczęcie tworzenia zamówienia {zamowienieSyroRex.ZamId}");
@@ -460,7 +459,7 @@ namespace SyroRex
                 }
                 this.sferaGT.TowaryManager.OtworzKolekcje();
                 this.sferaGT.KontrahenciManager.OtworzKolekcje();
-                SuDokument argDok = this.sferaGT.SuDokumentyManager.DodajZK();
+                argDok = this.sferaGT.SuDokumentyManager.DodajZK();
                 string waluta = zamowienieSyroRex.Waluta;
                 // Only PLN, EUR and GBP are passed through. Any other currency, including null,
                 // falls back to PLN.
@@ -486,9 +485,8 @@ namespace SyroRex
                 argDok.Podtytul = zamowienieSyroRex.SubTitle;
                 Console.WriteLine("[SQLLITE]Sprawdzanie klienta o id syrorex = " + zamowienieSyroRex.Klient.Id);
                 // The cached MT-to-ERP customer id is used first. If that customer no longer
-                // exists in the ERP, the mapping is dropped. In that case KontrahentId is not set
-                // for this order, and the next order from the same customer is looked up by NIP
-                // again.
+                // exists in the ERP, the mapping is dropped and the customer is looked up by NIP
+                // (or created) below, as for a new one.
                 if (Program.dataBaseSqlLite.existKlient(zamowienieSyroRex.Klient.Id))
                 {
                     int subiektIdOfKlient = Program.dataBaseSqlLite.getSubiektIdOfKlient(zamowienieSyroRex.Klient.Id);
@@ -506,7 +504,7 @@ namespace SyroRex
                         Program.dataBaseSqlLite.dropKlient(zamowienieSyroRex.Klient.Id);
                     }
                 }
-                else
+                if (!Program.dataBaseSqlLite.existKlient(zamowienieSyroRex.Klient.Id))
                 {
                     // Lookup is by NIP only. The firma flag is passed but not used in the query,
                     // and an empty NIP always leads to a new customer being created.
@@ -557,8 +555,9 @@ namespace SyroRex
                                     "tworzenie towarow.";
                                     Program.log.Info(msg);
                                     trayApp.showBalloonTip(5000, "Sprawdź logi dla zamówienia #" + zamowienieSyroRex.ZamId, msg, System.Windows.Forms.ToolTipIcon.Warning);
-                                    // This returns false without saving. The open argDok is
-                                    // neither saved nor closed.
+                                    // This returns false without saving; the open argDok is
+                                    // closed unsaved.
+                                    argDok.Zamknij();
                                     return false;
                                 }
                             }
@@ -647,12 +646,14 @@ namespace SyroRex
             catch (CustomException ex)
             {
                 Program.log.Error("Nie można stworzyć zamówienia #" + zamowienieSyroRex.ZamId, (Exception)ex);
+                argDok?.Zamknij();
                 throw;
             }
             catch (Exception ex)
             {
                 Program.log.Error("Nie można stworzyć zamówienia #" + zamowienieSyroRex.ZamId, ex);
                 Program.log.Error(ex.ToString());
+                argDok?.Zamknij();
             }
             return false;
         }
@@ -764,6 +765,8 @@ namespace SyroRex
             catch(Exception exSql)
             {
                 Program.log.Info($"Problem z zapytaniem SQL {exSql.Message}");
+                // Closes custom_sql, so the sections that follow stay at the file's top level.
+                writer.WriteEndElement();
             }
                 try
                 {
@@ -1214,7 +1217,6 @@ namespace SyroRex
                     int fk_dok_sprzedazy = dokument_WZ.DoDokumentuId;
                     if (fk_dok_sprzedazy > 0)
                     {
-                        // This sales document is never closed in this block.
                         var dokument_FA_PA_WZ = sferaGT.SuDokumentyManager.WczytajDokument(fk_dok_sprzedazy);
                         var doc_pa_fa = dokument_FA_PA_WZ.Typ == 2 ? "FA" : "PA";
                         // Example file name: FA_mt-55_sgfa-120_sgwz-130.pdf for MT document 55, FA
@@ -1238,6 +1240,7 @@ namespace SyroRex
                             }
                             
                         }
+                        dokument_FA_PA_WZ.Zamknij();
                         
                     }
                    

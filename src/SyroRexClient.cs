@@ -34,8 +34,8 @@ namespace SyroRex
         public void sendPostbackSuccess(FileInfo fileInfo, string hash)
         {
             // Uses AccountId from SyroRexConfig, while the failure postback uses Account_id from
-            // the INI file. Values are not URL-encoded.
-            String strGet = "&client[account]=" + configManager.SyroRexConfig.AccountId +"&client[key]=" + configManager.IniFile.Key +"&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + fileInfo.Name + "&client_extraparams[crc32]=" + hash +"&client_response[statusType]=success&client_errors[errorType]=2000";
+            // the INI file. The file name is URL-encoded.
+            String strGet = "&client[account]=" + configManager.SyroRexConfig.AccountId +"&client[key]=" + configManager.IniFile.Key +"&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_extraparams[crc32]=" + hash +"&client_response[statusType]=success&client_errors[errorType]=2000";
             WebRequest request = WebRequest.Create(configManager.getPostbackUrlSuccess + strGet);
             // Timeout is 600000 ms, which is 10 minutes.
             request.Timeout = 600000;
@@ -51,9 +51,9 @@ namespace SyroRex
 
         public void sendPostbackFailure(FileInfo fileInfo,string message)
         {
-            // message goes into the URL without encoding, so "&" or "#" in it would cut the query
+            // The file name and message are URL-encoded, so "&" or "#" in them can't cut the query
             // short.
-            String strGet = "&client[account]=" + configManager.IniFile.Account_id  + "&client[key]=" + configManager.IniFile.Key + "&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + fileInfo.Name + "&client_response[statusType]=failure&client_errors[errorType]=2001&client_errors[errorMessage]=" + message;
+            String strGet = "&client[account]=" + configManager.IniFile.Account_id  + "&client[key]=" + configManager.IniFile.Key + "&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_response[statusType]=failure&client_errors[errorType]=2001&client_errors[errorMessage]=" + Uri.EscapeDataString(message);
             WebRequest request = WebRequest.Create(configManager.getPostbackUrlFailure + strGet);
             WebResponse result = request.GetResponse();
             Program.log.Info("PINGBACK FAIL: " + hideKey(configManager.getPostbackUrlFailure + strGet));
@@ -168,9 +168,8 @@ namespace SyroRex
                     {
                         zk.Text = "";
                     }
-                    // Equals(null) on a missing node throws a NullReferenceException rather than
-                    // returning false, so "pt" must be present.
-                    if (!zamNode.SelectSingleNode("pt").Equals(null) && zamNode.SelectSingleNode("pt").HasChildNodes)
+                    // "pt" is optional; without it Payment stays null.
+                    if (zamNode.SelectSingleNode("pt") != null && zamNode.SelectSingleNode("pt").HasChildNodes)
                     {
                         zk.Payment = zamNode.SelectSingleNode("pt").FirstChild.Value.ToString();
                     }
@@ -212,13 +211,12 @@ namespace SyroRex
                             kontrahent.NazwaSkrocona = kontrahentNode.SelectSingleNode("nazwa_s").FirstChild.Value.ToString();
                         }
 
-                        // A "fa" node with no text makes FirstChild null, which ends the whole
-                        // import with an error.
-                        if (kontrahentNode.SelectSingleNode("fa") != null && int.Parse(kontrahentNode.SelectSingleNode("fa").FirstChild.Value.ToString()) == 1)
+                        // An empty "fa" or "isc" node leaves the flag false.
+                        if (kontrahentNode.SelectSingleNode("fa") != null && kontrahentNode.SelectSingleNode("fa").HasChildNodes && int.Parse(kontrahentNode.SelectSingleNode("fa").FirstChild.Value.ToString()) == 1)
                         {
                             kontrahent.Faktura = true;
                         }
-                        if (kontrahentNode.SelectSingleNode("isc") != null && int.Parse(kontrahentNode.SelectSingleNode("isc").FirstChild.Value.ToString()) == 1)
+                        if (kontrahentNode.SelectSingleNode("isc") != null && kontrahentNode.SelectSingleNode("isc").HasChildNodes && int.Parse(kontrahentNode.SelectSingleNode("isc").FirstChild.Value.ToString()) == 1)
                         {
                             kontrahent.Firma = true;
                         }
@@ -297,9 +295,9 @@ namespace SyroRex
                         linia.CenaBrutto = decimal.Parse(day["c_brut"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo); ;
                         linia.Vat = int.Parse(day["vat_id"].FirstChild.Value.ToString());
 
-                            // Parsed with the current culture, unlike the prices, so "1.5" can
-                            // fail or be misread on a system that uses a decimal comma.
-                            float quantity = float.Parse(day["szt"].FirstChild.Value.ToString());
+                            // Invariant culture, like the prices, so "1.5" reads the same on a
+                            // system that uses a decimal comma.
+                            float quantity = float.Parse(day["szt"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo);
 
                             linia.Ilosc = quantity;
                         linia.Transport = (int.Parse(day["tr"].FirstChild.Value.ToString()) == 1 ? true : false);

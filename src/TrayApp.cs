@@ -415,6 +415,7 @@ namespace SyroRex
                                         command.Parameters.Add("mtID", DbType.UInt32).Value = mtDocumentId;
                                         command.Parameters.Add("subiektPA_ID", DbType.UInt32).Value = pa_sg_id;
                                         command.ExecuteNonQuery();
+                                        command.Dispose();
                                     }
                                     else
                                     {
@@ -433,6 +434,7 @@ namespace SyroRex
                                         command.Parameters.Add("mtID", DbType.UInt32).Value = mtDocumentId;
                                         command.Parameters.Add("subiektFA_ID", DbType.UInt32).Value = fa_sg_id;
                                         command.ExecuteNonQuery();
+                                        command.Dispose();
                                     }
                                     else
                                     {
@@ -657,10 +659,11 @@ namespace SyroRex
             {
                 switch (configManager.SubiektConfig.SubiektType)
                 {       
-                    // The "subiektnexo" type creates no client, so subiektClient stays null. The
-                    // same happens for any type that does not match a case.
+                    // The "subiektnexo" type, and any type that does not match a case, has no
+                    // client here, so the jobs end with CREATING_CLIENT_ERROR.
                     case "subiektnexo":
-                        break;
+                    default:
+                        throw new CustomException(ResponseCodes.CREATING_CLIENT_ERROR + "|Brak integratora Subiekt dla typu " + configManager.SubiektConfig.SubiektType, null);
                     case "subiektgt":
                         subiektClient = new SubiektGTClient(configManager, configManager.SubiektConfig.SubiektType,this);
                         break;
@@ -743,8 +746,8 @@ namespace SyroRex
         }
 
         /// <summary>
-        /// Builds the query string by plain concatenation, so the values are sent without URL
-        /// encoding. The response is requested but never read or closed.
+        /// Builds the query string by plain concatenation, with the message URL-encoded. The
+        /// response is requested, not read, and closed.
         /// </summary>
         public void sendPostbackFailure(string code, string message)
         {
@@ -755,10 +758,11 @@ namespace SyroRex
                     "&client_extraparams[filename]=" +
                     "&client_response[statusType]=failure" +
                     "&client_errors[errorType]=" + code +
-                    "&client_errors[errorMessage]=" + message;
+                    "&client_errors[errorMessage]=" + Uri.EscapeDataString(message);
 
             WebRequest request = WebRequest.Create(configManager.getPostbackUrlFailure + postData);
             WebResponse response = request.GetResponse();
+            response.Close();
 
             changeTrayStatus(TrayStatus.IDLE);
         }

@@ -1,13 +1,14 @@
 // Stand-in for the named Windows mutex that Main's single-instance check takes: Mono keeps named
 // mutexes inside one process, so here the name is held by a lock (fcntl) on a file in the temp
-// folder, which another process can't take while this one lives.
+// folder, which another process can't take while this object lives; once it is collected, the
+// file's finalizer frees the lock, as closing the last Windows handle frees the name.
 using System.IO;
 
 namespace SyroRex
 {
     internal class Mutex
     {
-        private static FileStream held;
+        private FileStream held;
 
         public Mutex(bool initiallyOwned, string name, out bool createdNew)
         {

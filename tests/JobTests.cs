@@ -181,6 +181,8 @@ namespace Tests
         {
             var tray = Harness.Start();
             Program.sql_queries.Add("extra.sql", "SELECT tw_Symbol AS `Symbol towaru` FROM tw__Towar WHERE tw_Id = 1");
+            // a failing query leaves the sections after custom_sql in place
+            Program.sql_queries.Add("zle.sql", "SELECT nie_ma_kolumny FROM tw__Towar");
             string upload = Path.Combine(Harness.State, "ftp", "upload", "1001");
             if (Directory.Exists(upload))
                 Directory.Delete(upload, true);

@@ -14,7 +14,7 @@ namespace Tests
     public class RuleTests
     {
         [Fact]
-        public void OrderImport_LeavesOutAnOrderWhoseProductIsMissingWhenCreatingIsOff_AndDropsAStaleCustomer()
+        public void OrderImport_LeavesOutAnOrderWhoseProductIsMissingWhenCreatingIsOff_AndLooksUpAStaleCustomerAgain()
         {
             var tray = Harness.Start();
             Program.dataBaseSqlLite.insertKlientToDatabase(501, 999);
@@ -26,8 +26,43 @@ namespace Tests
             Assert.True(Program.dataBaseSqlLite.existZamowienie(1765620000));
             Assert.False(Program.dataBaseSqlLite.existZamowienie(1765623600));
             Assert.Empty(Harness.Subiekt("SELECT tw_Id FROM tw__Towar WHERE tw_Symbol = 'NAK-100'"));
-            Assert.False(Program.dataBaseSqlLite.existKlient(501));
-            Assert.Equal(DBNull.Value, Harness.Subiekt("SELECT dok_OdbiorcaId FROM dok__Dokument WHERE dok_Typ = 16").Single()[0]);
+            Assert.Equal("1", Harness.Cache("select subiektID from Klienci where syrorexID = 501"));
+            Assert.Equal(1, Harness.Subiekt("SELECT dok_OdbiorcaId FROM dok__Dokument WHERE dok_Typ = 16").Single()[0]);
+        }
+
+        [Fact]
+        public void OrderImport_ReadsAnOrderWithoutPaymentAndWithEmptyFlags_AndADotQuantityUnderADecimalComma()
+        {
+            var tray = Harness.Start();
+            string xml = Path.Combine(Harness.Dir, "orders-test.xml");
+            File.WriteAllText(xml, "<root><naglowek><mag_symbol>Magazyn główny</mag_symbol></naglowek><zamowienia><zamowienie><docid>1765700000</docid><api>sklep</api><apisite>2</apisite>" +
+                "<apisite2>PL</apisite2><cur>PLN</cur><c_brut>12.30</c_brut><cm/><snd>0</snd><klient><idk>503</idk><fa/><isc/></klient>" +
+                "<data><item><sku>FEL-001</sku><p_name>Felga</p_name><c_net>10.00</c_net><c_brut>12.30</c_brut><vat_id>23</vat_id><szt>1.5</szt><tr>0</tr></item></data></zamowienie></zamowienia></root>");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pl-PL");
+            try
+            {
+                var order = (ZamowienieSyroRex)tray.SyroRexClient.importZK(new Uri(xml).AbsoluteUri).Cast<object>().Single();
+                Assert.Null(order.Payment);
+                Assert.False(order.Klient.Faktura || order.Klient.Firma);
+                Assert.Equal(1.5f, ((Linia)order.LinesArray[0]).Ilosc);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void SubiektClient_OfATypeWithoutIntegrator_EndsTheJobWithCreatingClientError()
+        {
+            var tray = Harness.Start();
+            File.WriteAllText(Program.pathINI, Harness.Ini(Harness.Http, Harness.Key, Harness.ApiKey).Replace("module=subiektgt", "module=subiektnexo"));
+            tray.readIni();
+            Assert.True(tray.readRemoteConfiguration());
+
+            var e = Assert.Throws<CustomException>(() => tray.startSynchronizationStock());
+            Assert.StartsWith(ResponseCodes.CREATING_CLIENT_ERROR + "|", e.Message);
         }
 
         [Fact]
