@@ -344,7 +344,7 @@ namespace SyroRex
                                             // so an existing code is never cleared from here.
                                             if (kod_dostawy.Trim().Length > 0)
                                             {
-                                                poprawione_numery_seryjne[lineSGT_ob_Id] = kod_dostawy.ToString();
+                                                poprawione_numery_seryjne[lineSGT_ob_Id] = kod_dostawy;
                                             }
                                         }
 
@@ -440,7 +440,6 @@ namespace SyroRex
         /// </summary>
         public override bool createZamowienie(ZamowienieSyroRex zamowienieSyroRex)
         {
-            bool flag;
             SuDokument argDok = null;
             try
             {
@@ -448,14 +447,14 @@ namespace SyroRex
                 Program.log.Info("---------------------------------------------");
                 // This sets the working warehouse for the documents that follow. znajdzIDMagazynu
                 // matches the name ignoring spaces and case, and returns -1 when nothing matches.
-                this.sferaGT.MagazynId = (object)this.znajdzIDMagazynu(zamowienieSyroRex.MagName);
+                this.sferaGT.MagazynId = this.znajdzIDMagazynu(zamowienieSyroRex.MagName);
                 if (this.sferaGT.MagazynId == -1)
                 {
-                    string str = "Nie można odnaleźć magazynu w Subiekt o nazwie " + zamowienieSyroRex.MagName + ". Sprawdź opcję 'Domyślny magazyn' w panelu modułu SubiektGT w ustawieniach SyroRex przez UI";
-                    Program.log.Error(str);
+                    string msg = "Nie można odnaleźć magazynu w Subiekt o nazwie " + zamowienieSyroRex.MagName + ". Sprawdź opcję 'Domyślny magazyn' w panelu modułu SubiektGT w ustawieniach SyroRex przez UI";
+                    Program.log.Error(msg);
                     // A plain Exception is thrown here. It is caught below, logged, and the method
                     // returns false without rethrowing.
-                    throw new Exception(str);
+                    throw new Exception(msg);
                 }
                 this.sferaGT.TowaryManager.OtworzKolekcje();
                 this.sferaGT.KontrahenciManager.OtworzKolekcje();
@@ -491,13 +490,13 @@ namespace SyroRex
                 {
                     int subiektIdOfKlient = Program.dataBaseSqlLite.getSubiektIdOfKlient(zamowienieSyroRex.Klient.Id);
                     Program.log.Info("Wczytywanie kontrahenta o erpID = " + subiektIdOfKlient);
-                    bool flag1 = this.sferaGT.KontrahenciManager.Istnieje((object)subiektIdOfKlient);
-                    Program.log.Info("Czy istnieje kontrahent w erpID  " + subiektIdOfKlient + " " + Convert.ToString(flag1));
-                    if (flag1)
+                    bool kontrahentIstnieje = this.sferaGT.KontrahenciManager.Istnieje(subiektIdOfKlient);
+                    Program.log.Info("Czy istnieje kontrahent w erpID  " + subiektIdOfKlient + " " + Convert.ToString(kontrahentIstnieje));
+                    if (kontrahentIstnieje)
                     {
-                        Kontrahent argKontrahent = this.sferaGT.Kontrahenci.Wczytaj((object)subiektIdOfKlient);
-                        Program.log.Info((object)("Istnieje kontrahent w Subiekt " + subiektIdOfKlient + " " + (argKontrahent.Nazwa)));
-                        argDok.KontrahentId = (object)(argKontrahent.Identyfikator);
+                        Kontrahent argKontrahent = this.sferaGT.Kontrahenci.Wczytaj(subiektIdOfKlient);
+                        Program.log.Info("Istnieje kontrahent w Subiekt " + subiektIdOfKlient + " " + argKontrahent.Nazwa);
+                        argDok.KontrahentId = argKontrahent.Identyfikator;
                     }
                     else
                     {
@@ -508,84 +507,80 @@ namespace SyroRex
                 {
                     // Lookup is by NIP only. The firma flag is passed but not used in the query,
                     // and an empty NIP always leads to a new customer being created.
-                    int num1 = this.znajdzKlienta(zamowienieSyroRex.Klient.Nip, zamowienieSyroRex.Klient.Firma);
-                    if (num1 == -1)
+                    int kontrahentId = this.znajdzKlienta(zamowienieSyroRex.Klient.Nip, zamowienieSyroRex.Klient.Firma);
+                    if (kontrahentId == -1)
                     {
-                        Program.log.Info((object)("Klient nie istnieje. Tworzenie nowego klienta , nip = " + zamowienieSyroRex.Klient.Nip + ", firma = " + zamowienieSyroRex.Klient.Firma + ", " + zamowienieSyroRex.Klient.Nazwa));
-                        num1 = this.stworzNowegoKlienta(zamowienieSyroRex.Klient);
+                        Program.log.Info("Klient nie istnieje. Tworzenie nowego klienta , nip = " + zamowienieSyroRex.Klient.Nip + ", firma = " + zamowienieSyroRex.Klient.Firma + ", " + zamowienieSyroRex.Klient.Nazwa);
+                        kontrahentId = this.stworzNowegoKlienta(zamowienieSyroRex.Klient);
                     }
                     else
                     {
-                        Program.log.Info((object)("Klient istnieje. erpId = " + num1));
+                        Program.log.Info("Klient istnieje. erpId = " + kontrahentId);
                     }
                     // The mapping is stored whether the customer was found or newly created, so
                     // later orders take the cached path.
-                    Program.dataBaseSqlLite.insertKlientToDatabase(zamowienieSyroRex.Klient.Id, num1);
-                    argDok.KontrahentId = (object)num1;
+                    Program.dataBaseSqlLite.insertKlientToDatabase(zamowienieSyroRex.Klient.Id, kontrahentId);
+                    argDok.KontrahentId = kontrahentId;
                 }
                 Program.log.Info($"Liczba pozycji w zamówieniu: {zamowienieSyroRex.LinesArray.Count}");
-                using (List<Linia>.Enumerator enumerator = zamowienieSyroRex.LinesArray.Cast<Linia>().ToList().GetEnumerator())
+                foreach (Linia linia in zamowienieSyroRex.LinesArray)
                 {
-                    while (enumerator.MoveNext())
+                    int towarId = this.znajdzIDTowaru(linia.Sku);
+                    if (towarId == -1)
                     {
-                        Linia current = enumerator.Current;
-                        int index = this.znajdzIDTowaru(current.Sku);
-                        if (index == -1)
+                        // Transport lines all share the single service symbol SkuTransport.
+                        // The line's own SKU is ignored once it misses, and the service is
+                        // created on first use.
+                        if (linia.Transport)
                         {
-                            // Transport lines all share the single service symbol SkuTransport.
-                            // The line's own SKU is ignored once it misses, and the service is
-                            // created on first use.
-                            if (current.Transport)
+                            towarId = this.znajdzIDTowaru(SkuTransport);
+                            if (towarId == -1)
+                                towarId = this.dodajUsluge(linia.Nazwa, linia.Sku, linia.Vat, linia.CenaNetto);
+                        }
+                        else
+                        {
+                            int nowyTowarId = this.DodajTowar(linia);
+                            if (nowyTowarId != -1)
                             {
-                                index = this.znajdzIDTowaru(SkuTransport);
-                                if (index == -1)
-                                    index = this.dodajUsluge(current.Nazwa, current.Sku, current.Vat, current.CenaNetto);
+                                towarId = nowyTowarId;
                             }
                             else
                             {
-                                int num2 = this.DodajTowar(current);
-                                if (num2 != -1)
-                                {
-                                    index = num2;
-                                }
-                                else
-                                {
-                                    string msg = "Utworzenie dokumentu z SyroRex o numerze #" + zamowienieSyroRex.ZamId + " wymaga towaru ktory" +
-                                    " nie istnieje w Subiekt (SKU:" + current.Sku + " -> Nazwa:" + current.Nazwa + "). Sprawdz czy posiadasz towar o podanym sku, lub wlacz w konfiguracji SyroRex automatyczne " +
-                                    "tworzenie towarow.";
-                                    Program.log.Info(msg);
-                                    trayApp.showBalloonTip(5000, "Sprawdź logi dla zamówienia #" + zamowienieSyroRex.ZamId, msg, System.Windows.Forms.ToolTipIcon.Warning);
-                                    // This returns false without saving; the open argDok is
-                                    // closed unsaved.
-                                    argDok.Zamknij();
-                                    return false;
-                                }
+                                string msg = "Utworzenie dokumentu z SyroRex o numerze #" + zamowienieSyroRex.ZamId + " wymaga towaru ktory" +
+                                " nie istnieje w Subiekt (SKU:" + linia.Sku + " -> Nazwa:" + linia.Nazwa + "). Sprawdz czy posiadasz towar o podanym sku, lub wlacz w konfiguracji SyroRex automatyczne " +
+                                "tworzenie towarow.";
+                                Program.log.Info(msg);
+                                trayApp.showBalloonTip(5000, "Sprawdź logi dla zamówienia #" + zamowienieSyroRex.ZamId, msg, System.Windows.Forms.ToolTipIcon.Warning);
+                                // This returns false without saving; the open argDok is
+                                // closed unsaved.
+                                argDok.Zamknij();
+                                return false;
                             }
-                            
                         }
-                        SuPozycja argPozycja = argDok.Pozycje.Dodaj((object)index);
-                        argPozycja.IloscJm = (object)current.Ilosc;
-                        argPozycja.VatId = (object)this.znajdzIDVat(current.Vat);
-                        // Either the gross or the net unit price is set, never both, depending on
-                        // ExportZamPriceBrutto, and the ERP derives the other.
-                        if (ConfigManager.SubiektConfig.ExportZamPriceBrutto == 1)
-                            argPozycja.CenaBruttoPrzedRabatem = (object)(current.CenaBrutto);
-                        else
-                            argPozycja.CenaNettoPrzedRabatem = (object)(current.CenaNetto);
+                        
                     }
+                    SuPozycja argPozycja = argDok.Pozycje.Dodaj(towarId);
+                    argPozycja.IloscJm = linia.Ilosc;
+                    argPozycja.VatId = this.znajdzIDVat(linia.Vat);
+                    // Either the gross or the net unit price is set, never both, depending on
+                    // ExportZamPriceBrutto, and the ERP derives the other.
+                    if (ConfigManager.SubiektConfig.ExportZamPriceBrutto == 1)
+                        argPozycja.CenaBruttoPrzedRabatem = linia.CenaBrutto;
+                    else
+                        argPozycja.CenaNettoPrzedRabatem = linia.CenaNetto;
                 }
                 string zamStatus = ConfigManager.SubiektConfig.ZamStatus;
                 // "S" reserves stock for the order. "B" and any other value leave it unreserved.
                 switch (zamStatus)
                 {
                     case "B":
-                        argDok.Rezerwacja = (object)false;
+                        argDok.Rezerwacja = false;
                         break;
                     case "S":
-                        argDok.Rezerwacja = (object)true;
+                        argDok.Rezerwacja = true;
                         break;
                     default:
-                        argDok.Rezerwacja = (object)false;
+                        argDok.Rezerwacja = false;
                         break;
                 }
 
@@ -602,36 +597,27 @@ namespace SyroRex
                 else
                 {
                     Program.log.Info($"Rodzaj płatności: {zamowienieSyroRex.Payment}");
-                    bool flag2 = zamowienieSyroRex.Payment.Equals("NDPB");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPB"))
                         argDok.PlatnoscPrzelewKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPO_PAYU");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPO_PAYU"))
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPO_PAYPAL");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPO_PAYPAL"))
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPO_BLUEMEDIA");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPO_BLUEMEDIA"))
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPO_PRZELEWY24");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPO_PRZELEWY24"))
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPO_STRIPE");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPO_STRIPE"))
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPC");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPC"))
                         argDok.PlatnoscGotowkaKwota = argDok.KwotaDoZaplaty;
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDCC");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDCC"))
                     {
                         // NDCC and NDPR also select a specific card payment form by id, 4 and 3.
                         argDok.PlatnoscKartaId = 4;
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
                     }
-                    flag2 = zamowienieSyroRex.Payment.Equals("NDPR");
-                    if (flag2)
+                    if (zamowienieSyroRex.Payment.Equals("NDPR"))
                     {
                         argDok.PlatnoscKartaId = 3;
                         argDok.PlatnoscKartaKwota = argDok.KwotaDoZaplaty;
@@ -640,12 +626,11 @@ namespace SyroRex
                 argDok.Zapisz();
                 Program.dataBaseSqlLite.insertZamowienieToDatabase(zamowienieSyroRex.ZamId, Convert.ToInt32(argDok.Identyfikator));
                 argDok.Zamknij();
-                flag = true;
-                return flag;
+                return true;
             }
             catch (CustomException ex)
             {
-                Program.log.Error("Nie można stworzyć zamówienia #" + zamowienieSyroRex.ZamId, (Exception)ex);
+                Program.log.Error("Nie można stworzyć zamówienia #" + zamowienieSyroRex.ZamId, ex);
                 argDok?.Zamknij();
                 throw;
             }
@@ -737,7 +722,7 @@ namespace SyroRex
                                 // Column names go through Program.GenerateKey before use as
                                 // element names, because raw SQL column names may not be valid XML
                                 // names.
-                                writer.WriteElementString(Convert.ToString(Program.GenerateKey(rs.Fields[i].Name)), Convert.ToString(rs.Fields[i].Value));
+                                writer.WriteElementString(Program.GenerateKey(rs.Fields[i].Name), Convert.ToString(rs.Fields[i].Value));
                             }
                             catch (CustomException ex)
                             {
@@ -1056,7 +1041,7 @@ namespace SyroRex
 
             if (subiektIdZamowien.Count > 0)
             {
-                ADODB.Recordset rsProducts = new ADODB.Recordset();
+                ADODB.Recordset rsDokumenty = new ADODB.Recordset();
                 foreach (int argSubiektId in subiektIdZamowien)
                 {
                     try
@@ -1065,12 +1050,12 @@ namespace SyroRex
                         // recorded. If there are several of one type, the last row read wins.
                         string query = $"select dok_Id,dok_NrPelny,dok_Typ from dok__Dokument d where d.dok_DoDokId >0 and dok_DoDokId = {argSubiektId.ToString()}";
 
-                        rsProducts.Open(query, this.sferaGT.Baza.Polaczenie);
-                        while (!rsProducts.EOF)
+                        rsDokumenty.Open(query, this.sferaGT.Baza.Polaczenie);
+                        while (!rsDokumenty.EOF)
                         {
-                            int invoice_sgt_dok_id = (int)rsProducts.Fields[0].Value;
-                            string invoice_dokNumer = (string)(rsProducts.Fields[1].Value);
-                            int doktyp = (int)rsProducts.Fields[2].Value;
+                            int invoice_sgt_dok_id = (int)rsDokumenty.Fields[0].Value;
+                            string invoice_dokNumer = (string)(rsDokumenty.Fields[1].Value);
+                            int doktyp = (int)rsDokumenty.Fields[2].Value;
                             if (doktyp == 2)
                             {
                                 Program.log.Info("synchronizujNumeracje: [FS]Wiazanie Zamowienie.subiektID(" + argSubiektId.ToString() + ") => dok_Id(" + invoice_sgt_dok_id.ToString() + ") => dokNumer(" + invoice_dokNumer + ") ");
@@ -1082,9 +1067,9 @@ namespace SyroRex
                                 Program.log.Info("synchronizujNumeracje: [PA]Wiazanie Zamowienie.subiektID(" + argSubiektId.ToString() + ") => dok_Id(" + invoice_sgt_dok_id.ToString() + ") => dokNumer(" + invoice_dokNumer + ") ");
                                 Program.dataBaseSqlLite.setSubiektPaData(argSubiektId, invoice_sgt_dok_id, invoice_dokNumer);
                             }
-                            rsProducts.MoveNext();
+                            rsDokumenty.MoveNext();
                         }
-                        rsProducts.Close();
+                        rsDokumenty.Close();
                     }
                     catch (CustomException ex)
                     {
@@ -1100,12 +1085,12 @@ namespace SyroRex
             }
             Program.log.Info("synchronizujNumeracje[part1]: zakonczono");
 
-            List<SQLLiteOrder> subiektIdOfZamowieniaWithoutDokument_PZ = Program.dataBaseSqlLite.findSubiektDokSprzedazyBezDokumentu_WZ(100);
-            Program.log.Info("synchronizujNumeracje[part2]: znalezionych zamowien bez WZ = " + subiektIdOfZamowieniaWithoutDokument_PZ.Count);
-            if (subiektIdOfZamowieniaWithoutDokument_PZ.Count > 0)
+            List<SQLLiteOrder> zamowieniaBezDokumentu_WZ = Program.dataBaseSqlLite.findSubiektDokSprzedazyBezDokumentu_WZ(100);
+            Program.log.Info("synchronizujNumeracje[part2]: znalezionych zamowien bez WZ = " + zamowieniaBezDokumentu_WZ.Count);
+            if (zamowieniaBezDokumentu_WZ.Count > 0)
             {
-                ADODB.Recordset rsProducts = new ADODB.Recordset();
-                foreach (SQLLiteOrder ord in subiektIdOfZamowieniaWithoutDokument_PZ)
+                ADODB.Recordset rsDokumenty = new ADODB.Recordset();
+                foreach (SQLLiteOrder ord in zamowieniaBezDokumentu_WZ)
                 {
                     try
                     {
@@ -1123,17 +1108,17 @@ namespace SyroRex
                         if (fk_doc_sgt_id > 0)
                         {
                             string query = $"select dok_Id,dok_NrPelny,dok_Typ from dok__Dokument d where d.dok_DoDokId >0 and dok_Typ = 11 and dok_DoDokId = {fk_doc_sgt_id.ToString()}";
-                            rsProducts.Open(query, this.sferaGT.Baza.Polaczenie);
-                            while (!rsProducts.EOF)
+                            rsDokumenty.Open(query, this.sferaGT.Baza.Polaczenie);
+                            while (!rsDokumenty.EOF)
                             {
-                                int subiekt_dok_wz_id = (int)rsProducts.Fields[0].Value;
-                                string subiekt_dok_wz_NrPelny = (string)(rsProducts.Fields[1].Value);
-                                int doktyp = (int)rsProducts.Fields[2].Value;
+                                int subiekt_dok_wz_id = (int)rsDokumenty.Fields[0].Value;
+                                string subiekt_dok_wz_NrPelny = (string)(rsDokumenty.Fields[1].Value);
+                                int doktyp = (int)rsDokumenty.Fields[2].Value;
                                 Program.log.Info("synchronizujNumeracje: [WZ]Wiazanie Zamowienie.subiektID(" + ord.subiektID.ToString() + ") => dok_Id(" + subiekt_dok_wz_id.ToString() + ") => dokNumer(" + subiekt_dok_wz_NrPelny + ") ");
                                 Program.dataBaseSqlLite.setSubiektWzData(ord.subiektID, subiekt_dok_wz_id, subiekt_dok_wz_NrPelny);
-                                rsProducts.MoveNext();
+                                rsDokumenty.MoveNext();
                             }
-                            rsProducts.Close();
+                            rsDokumenty.Close();
                         }
                     }
                     catch (CustomException ex)
@@ -1606,24 +1591,20 @@ namespace SyroRex
             ADODB.Recordset rs = new ADODB.Recordset();
             try
             {
-                string str1 = name;
-                int val1 = -1;
-                string str2 = str1.Replace(" ", "");
-                string lower1 = str2.ToLower();
+                int magazynId = -1;
+                string szukanaNazwa = name.Replace(" ", "").ToLower();
                 string query = "SELECT mag_Id, mag_Nazwa, mag_Symbol, mag_Glowny FROM sl_Magazyn";
                 rs.Open(query, this.sferaGT.Baza.Polaczenie);
                 while (!rs.EOF)
                 {
-                    string str3 = Convert.ToString(rs.Fields[1].Value);
-                    string str4 = str3.Replace(" ", "");
-                    string lower2 = str4.ToLower();
-                    if (lower1.Equals(lower2))
-                        val1 = Convert.ToInt32(rs.Fields[0].Value);
+                    string nazwa = Convert.ToString(rs.Fields[1].Value).Replace(" ", "").ToLower();
+                    if (szukanaNazwa.Equals(nazwa))
+                        magazynId = Convert.ToInt32(rs.Fields[0].Value);
                     rs.MoveNext();
                 }
                 rs.Close();
-                if (val1 != -1)
-                    return val1;
+                if (magazynId != -1)
+                    return magazynId;
                 Program.log.Error("Nie znaleziono magazynu o podanej nazwie");
                 return -1;
             }
