@@ -110,13 +110,12 @@ namespace SyroRex
                 }
                 int major = (int)json["global"]["app.version.major"];
                 this.errors = new System.Collections.Generic.Dictionary<int, string>();
-                // Both arrays read the same "error_codes" array, so each element is used as both
-                // key and text; Add throws on a duplicate code, which aborts parsing.
+                // Each element of "error_codes" is used as both key and text; Add throws on a
+                // duplicate code, which aborts parsing.
                 var jsonArray = ((JArray)json["error_codes"]).ToArray();
-                var jsonArray2= ((JArray)json["error_codes"]).ToArray();
                 for (int i=0; i < jsonArray.Length; i=i+1)
                 {
-                    this.errors.Add((int)jsonArray[i], (String)jsonArray2[i]);
+                    this.errors.Add((int)jsonArray[i], (String)jsonArray[i]);
                 }
 
                 globalConfig = new GlobalConfig(major);
@@ -155,12 +154,10 @@ namespace SyroRex
 
 
                 var subiekt_type = (String)subiektJson["subiekt_type"];
-                // The ftp_* locals are reused here for the accounting database host and login, so
-                // they are passed to SubiektConfig instead of the FTP values.
-                ftp_host = (String)subiektJson["host"];
+                var subiekt_host = (String)subiektJson["host"];
                 var subiekt_database = (String)subiektJson["database"];
-                ftp_user = (String)subiektJson["username"];
-                ftp_password = (String)subiektJson["password"];
+                var subiekt_user = (String)subiektJson["username"];
+                var subiekt_password = (String)subiektJson["password"];
 
                 // Integer casts throw if a key is missing or not numeric, which turns into a
                 // READING_CONFIG_ERROR CustomException below.
@@ -190,10 +187,10 @@ namespace SyroRex
                 // Arguments are positional and must stay in the constructor's order; the fifth is
                 // always passed as null.
                 subiektConfig = new SubiektConfig(
-                    ftp_host,
+                    subiekt_host,
                     subiekt_database,
-                    ftp_user,
-                    ftp_password,
+                    subiekt_user,
+                    subiekt_password,
                     null,
                     subiekt_import_stock,
                     subiekt_import_stock_refresh_time_minutes,
