@@ -35,7 +35,7 @@ namespace SyroRex
         {
             // Uses AccountId from SyroRexConfig, while the failure postback uses Account_id from
             // the INI file. The file name is URL-encoded.
-            String strGet = "&client[account]=" + configManager.SyroRexConfig.AccountId +"&client[key]=" + configManager.IniFile.Key +"&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_extraparams[crc32]=" + hash +"&client_response[statusType]=success&client_errors[errorType]=2000";
+            String strGet = "&client[account]=" + configManager.SyroRexConfig.AccountId +"&client[key]=" + configManager.IniFile.Key +"&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_extraparams[crc32]=" + hash +"&client_response[statusType]=success&client_errors[errorType]=" + ResponseCodes.NO_ERROR;
             WebRequest request = WebRequest.Create(configManager.getPostbackUrlSuccess + strGet);
             // Timeout is 600000 ms, which is 10 minutes.
             request.Timeout = 600000;
@@ -53,7 +53,7 @@ namespace SyroRex
         {
             // The file name and message are URL-encoded, so "&" or "#" in them can't cut the query
             // short.
-            String strGet = "&client[account]=" + configManager.IniFile.Account_id  + "&client[key]=" + configManager.IniFile.Key + "&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_response[statusType]=failure&client_errors[errorType]=2001&client_errors[errorMessage]=" + Uri.EscapeDataString(message);
+            String strGet = "&client[account]=" + configManager.IniFile.Account_id  + "&client[key]=" + configManager.IniFile.Key + "&client[smode]=" + configManager.IniFile.Smode + "&client[module]=" + configManager.IniFile.Module + "&client_extraparams[filename]=" + Uri.EscapeDataString(fileInfo.Name) + "&client_response[statusType]=failure&client_errors[errorType]=" + ResponseCodes.UNKNOWN_ERROR + "&client_errors[errorMessage]=" + Uri.EscapeDataString(message);
             WebRequest request = WebRequest.Create(configManager.getPostbackUrlFailure + strGet);
             WebResponse result = request.GetResponse();
             Program.log.Info("PINGBACK FAIL: " + hideKey(configManager.getPostbackUrlFailure + strGet));
@@ -175,7 +175,7 @@ namespace SyroRex
                     }
 
                     int isSand = int.Parse(zamNode.SelectSingleNode("snd").FirstChild.Value.ToString());
-                    zk.Sandbox = isSand == 1 ? true : false;
+                    zk.Sandbox = isSand == 1;
 
                     XmlNode kontrahentNode = zamNode.SelectSingleNode("klient");
                     Klient kontrahent = new Klient();
@@ -269,38 +269,38 @@ namespace SyroRex
                 else{
                     zk.Klient = kontrahent;
                     zk.LinesArray = new ArrayList();
-                    foreach (XmlNode day in lines.ChildNodes)
+                    foreach (XmlNode liniaNode in lines.ChildNodes)
                     {
                         Linia linia = new Linia();
 
-                        if (day.SelectSingleNode("sku").HasChildNodes)
+                        if (liniaNode.SelectSingleNode("sku").HasChildNodes)
                         {
-                            linia.Sku = day["sku"].FirstChild.Value.ToString();
+                            linia.Sku = liniaNode["sku"].FirstChild.Value.ToString();
                         }
                         else
                         {
                             linia.Sku = "";
                         }
 
-                        if (day.SelectSingleNode("p_name").HasChildNodes)
+                        if (liniaNode.SelectSingleNode("p_name").HasChildNodes)
                         {
-                            linia.Nazwa = day.SelectSingleNode("p_name").FirstChild.Value.ToString();
+                            linia.Nazwa = liniaNode.SelectSingleNode("p_name").FirstChild.Value.ToString();
                         }
                         else
                         {
                             linia.Nazwa = "";
                         }
 
-                        linia.CenaNetto = decimal.Parse(day["c_net"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo); ;
-                        linia.CenaBrutto = decimal.Parse(day["c_brut"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo); ;
-                        linia.Vat = int.Parse(day["vat_id"].FirstChild.Value.ToString());
+                        linia.CenaNetto = decimal.Parse(liniaNode["c_net"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo);
+                        linia.CenaBrutto = decimal.Parse(liniaNode["c_brut"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo);
+                        linia.Vat = int.Parse(liniaNode["vat_id"].FirstChild.Value.ToString());
 
                             // Invariant culture, like the prices, so "1.5" reads the same on a
                             // system that uses a decimal comma.
-                            float quantity = float.Parse(day["szt"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo);
+                            float quantity = float.Parse(liniaNode["szt"].FirstChild.Value.ToString(), NumberFormatInfo.InvariantInfo);
 
                             linia.Ilosc = quantity;
-                        linia.Transport = (int.Parse(day["tr"].FirstChild.Value.ToString()) == 1 ? true : false);
+                        linia.Transport = int.Parse(liniaNode["tr"].FirstChild.Value.ToString()) == 1;
                         zk.LinesArray.Add(linia);
 
                     }
