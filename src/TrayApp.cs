@@ -155,14 +155,12 @@ namespace SyroRex
                     {
                         JArray dokumentyPZ = Program.ImportDocumentsFromSyroRex("PZ");
                         Program.dataBaseSqlLite.SaveOrUpdateDocumentsInDatabase(dokumentyPZ);
-                        // This method returns up to 100 documents, whatever the local variable
-                        // name says.
-                        JArray ostatnie10TylkoPZ = Program.dataBaseSqlLite.GetLast100Documents("PZ");
+                        JArray ostatnie100TylkoPZ = Program.dataBaseSqlLite.GetLast100Documents("PZ");
                         // Keyed by the parsed erp_remote_id, so if two cached rows share an id,
                         // the later one in the array wins and each id is processed once. Rows with
                         // an empty or non-numeric id are left out.
                         Dictionary<int, JToken> purchaseDocuments = new Dictionary<int, JToken>();
-                        foreach (JToken doc in ostatnie10TylkoPZ) {
+                        foreach (JToken doc in ostatnie100TylkoPZ) {
                             string erpRemoteId = doc["erp_remote_id"]?.ToString();
                             int erpRemoteIdInt;
                             if (!string.IsNullOrEmpty(erpRemoteId) && int.TryParse(erpRemoteId, out erpRemoteIdInt))
@@ -179,9 +177,7 @@ namespace SyroRex
                             createSubiektClient();
                             foreach (KeyValuePair<int, JToken> doc in purchaseDocuments)
                             {
-                                int erpRemoteId = doc.Key;
-                                JToken docData = doc.Value;
-                                subiektClient.felga__process_RozbijPozycjeDoPZ_SGT_Z_MT(erpRemoteId, docData);
+                                subiektClient.felga__process_RozbijPozycjeDoPZ_SGT_Z_MT(doc.Key, doc.Value);
                             }
                         }
 
@@ -190,10 +186,10 @@ namespace SyroRex
                         JArray dokumentyPW = Program.ImportDocumentsFromSyroRex("PW");
                         Program.dataBaseSqlLite.SaveOrUpdateDocumentsInDatabase(dokumentyPW);
                         // PW documents go through the same Subiekt routine as PZ.
-                        JArray ostatnie10TylkoPW = Program.dataBaseSqlLite.GetLast100Documents("PW");
+                        JArray ostatnie100TylkoPW = Program.dataBaseSqlLite.GetLast100Documents("PW");
 
                         Dictionary<int, JToken> purchaseDocuments = new Dictionary<int, JToken>();
-                        foreach (JToken doc in ostatnie10TylkoPW)
+                        foreach (JToken doc in ostatnie100TylkoPW)
                         {
                             string erpRemoteId = doc["erp_remote_id"]?.ToString();
                             int erpRemoteIdInt;
@@ -208,9 +204,7 @@ namespace SyroRex
                             createSubiektClient();
                             foreach (KeyValuePair<int, JToken> doc in purchaseDocuments)
                             {
-                                int erpRemoteId = doc.Key;
-                                JToken docData = doc.Value;
-                                subiektClient.felga__process_RozbijPozycjeDoPZ_SGT_Z_MT(erpRemoteId, docData);
+                                subiektClient.felga__process_RozbijPozycjeDoPZ_SGT_Z_MT(doc.Key, doc.Value);
                             }
                         }
 
@@ -519,16 +513,14 @@ namespace SyroRex
                             changeTrayStatus(TrayStatus.IMPORTING_STOCK);
                             FileInfo fi = ftpClient.compressFile(subiektClient.FileInfo);
 
-                            string crc32 = String.Empty;
-
-                            crc32 = Crc32.ComputeToString(File.ReadAllBytes(fi.FullName));
+                            string crc32 = Crc32.ComputeToString(File.ReadAllBytes(fi.FullName));
 
                             Program.log.Info("Nowy hash:" + crc32);
                             // The stored hash is updated only after an FTP 226 reply, so a failed
                             // upload sends the same file again on the next run.
                             string lastHash = Program.dataBaseSqlLite.getKeyValueString("last_file_hash");
                             Program.log.Info("Sprawdzenie czy plik zostal juz wyslany, aktualny hash: " + crc32 + " poprzedni hash:" + lastHash);
-                            if (lastHash != null && lastHash.Equals(crc32.ToString()))
+                            if (lastHash != null && lastHash.Equals(crc32))
                             {
                                 notifyIcon.ShowBalloonTip(1000, "Zakończono synchronizację", "Nie wykryto zmian magazynowych - pomijanie", ToolTipIcon.Info);
                                 Program.log.Info("Nie wykryto zmian magazynowych - pomijanie");
@@ -770,7 +762,6 @@ namespace SyroRex
         [STAThread]
         public void setTimer()
         {
-            Thread thread = Thread.CurrentThread;
             int refreshMiliseconds = 10000;
             
             while (true)
