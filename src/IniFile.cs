@@ -42,34 +42,34 @@ namespace SyroRex
                 if (data["Data"]["domain"] == null) domain = "";
                 else domain = data["Data"]["domain"];
                 gtUruchomDopasujEnum = 0;
-                string istnieje = data.GetKey("Data.gtUruchomDopasujEnum");
-                if (istnieje != null)
-                    gtUruchomDopasujEnum = Int32.Parse(istnieje);
+                string wartosc = data.GetKey("Data.gtUruchomDopasujEnum");
+                if (wartosc != null)
+                    gtUruchomDopasujEnum = Int32.Parse(wartosc);
 
                 gtUruchomEnum = 0;
-                istnieje = data.GetKey("Data.gtUruchomEnum");
-                if (istnieje != null)
-                    gtUruchomEnum = Int32.Parse(istnieje);
+                wartosc = data.GetKey("Data.gtUruchomEnum");
+                if (wartosc != null)
+                    gtUruchomEnum = Int32.Parse(wartosc);
 
                 smode = data["Data"]["smode"];
                 module = data["Data"]["module"];
-                istnieje = data.GetKey("Data.apiKey");
-                if (istnieje != null)
+                wartosc = data.GetKey("Data.apiKey");
+                if (wartosc != null)
                 {
-                    this.apiKey = istnieje;
+                    this.apiKey = wartosc;
                 }
                 // Null when the key is missing; no default is applied.
                 this.apiDomainSeller = data.GetKey("Data.apiDomainSeller");
                 
-                istnieje = data["Data"]["sa_login"];
-                if (istnieje != null) 
-                    sa_login = istnieje;
+                wartosc = data["Data"]["sa_login"];
+                if (wartosc != null) 
+                    sa_login = wartosc;
                 else 
                     sa_login = "sa";
                  
-                istnieje = data["Data"]["sa_password"];
-                if (istnieje != null) 
-                    sa_password = istnieje;
+                wartosc = data["Data"]["sa_password"];
+                if (wartosc != null) 
+                    sa_password = wartosc;
                 else 
                     sa_password = "";
             }

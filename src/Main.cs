@@ -150,11 +150,9 @@ namespace SyroRex
             // object; callers must check for null.
             if (response.Content != null)
             {
-                string content = response.Content;
                 try
                 {
-                    JArray jsonObject = JArray.Parse(content);
-                    return jsonObject;
+                    return JArray.Parse(response.Content);
                 }
                 catch (JsonException jsonEx)
                 {
@@ -207,8 +205,7 @@ namespace SyroRex
                         log.Error($"Error: HTTP {response.StatusCode}");
                         if (response.Content != null)
                         {
-                            string content = response.Content;
-                            log.Error("Response content: " + content);
+                            log.Error("Response content: " + response.Content);
 
                         }
                         log.Error(string.Format("Response headers: {0}", response.Headers));

@@ -37,8 +37,8 @@ public static class Crc32
 
         foreach (var bite in bytes)
         {
-            var index = (byte)(((result) & 0xff) ^ bite);
-            result = (uint)((result >> 8) ^ Table[index]);
+            var index = (byte)((result & 0xff) ^ bite);
+            result = (result >> 8) ^ Table[index];
         }
 
         return ~result;
